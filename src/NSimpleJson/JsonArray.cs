@@ -1,0 +1,8 @@
+namespace NSimpleJson
+{
+    using System.Collections.Generic;
+
+    internal class JsonArray : List<object>
+    {
+    }
+}
