@@ -140,6 +140,8 @@ public class SocialSDKTests : ISocialSDKListener, IDisposable
         sdk.NotifyFriendsChanged(2);
         sdk.Update();
         Assert.Equal(new long[] { 2003 }, Ids(sdk.GetFriends()));
+        sdk.NotifyFriendsChanged(1); // a late confirmation: Update has already applied the queue
+        Assert.Equal(new long[] { 2003 }, Ids(sdk.GetFriends()));
     }
 }
 

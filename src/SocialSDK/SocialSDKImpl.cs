@@ -221,7 +221,7 @@ namespace SocialSDK {
         }
 
         //向服务器登陆的回调
-        public void NotifyLoginToWebService(int result_code, int socialId)
+        public void NotifyLoginToWebService(int result_code, long socialId)
         {
             if (result_code == 1)
             {
@@ -253,15 +253,15 @@ namespace SocialSDK {
         /// </summary>
         public void NotifyFriendsChanged(int result_code)
         {
-            if (result_code > 0)
+            // A result for entries that Update has already applied and consumed changes nothing.
+            if (result_code > 0 && friendsChangedPendding.Count > 0)
             {
                 if (result_code == 1)
                 {
-                    // Assumes the queue is non-empty when a positive result arrives.
                     KeyValuePair<int, int> friendInfo = friendsChangedPendding[0];
                     if (friendInfo.Value == 1)
                     {
-                        UserInfo user = new UserInfo();
+                        UserInfo user = new UserInfo(0);
                         user.socialId = friendInfo.Key;
                         m_FriendsList.AddRange(m_FriendsArray);
                         m_FriendsList.Add(user);
@@ -383,7 +383,8 @@ namespace SocialSDK {
         }
 
         /// <summary>
-        /// Applies all queued changes in order onto a copy of the current array, then publishes it.
+        /// Applies all queued changes in order onto a copy of the current array, then publishes it
+        /// and empties the queue.
         /// </summary>
         protected void DoStateFriendsChanged()
         {
@@ -399,7 +400,7 @@ namespace SocialSDK {
                 KeyValuePair<int, int> friendInfo = friendsChangedPendding[i];
                 if (friendInfo.Value == 1)
                 {
-                    UserInfo user = new UserInfo();
+                    UserInfo user = new UserInfo(0);
                     user.socialId = friendInfo.Key;
                     m_FriendsList.Add(user);
                 }
@@ -415,6 +416,7 @@ namespace SocialSDK {
                     }
                 }
             }
+            friendsChangedPendding.Clear();
             RefreshFriends();
         }
     }

@@ -9,7 +9,7 @@ namespace SocialSDK {
         /// check.
         /// </summary>
         private static UserInfo[] s_Empty = new UserInfo[0];
-        private static UserInfo s_Default = new UserInfo();
+        private static UserInfo s_Default = new UserInfo(0);
 
         /// <summary>
         /// A socialId of 0 marks an unset user, as in Default.
@@ -31,10 +31,11 @@ namespace SocialSDK {
         public string extensions;
 
         /// <summary>
-        /// Sets strings to empty rather than null so Length checks on them do not throw.
+        /// Sets strings to empty rather than null, as default(UserInfo) leaves them, so Length checks
+        /// on them do not throw.
         /// </summary>
-        public UserInfo(){
-			uid = 0; socialId = 0;
+        public UserInfo(long socialId){
+			uid = 0; this.socialId = socialId;
 			nickName = pictureUrl = extensions= partnerId = openId = String.Empty;
 		}
         

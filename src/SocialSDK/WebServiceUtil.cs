@@ -32,10 +32,10 @@ namespace SocialSDK {
                     JsonObject json = (JsonObject)SimpleJson.DeserializeObject(downloader.text);
                     object ret_code = 0;
                     if (json != null 
-					&& json.TryGetValue("return_code", out ret_code) && (int)ret_code == 1
+					&& json.TryGetValue("return_code", out ret_code) && (int)((long)ret_code) == 1
 					&& json.ContainsKey("social_id"))//登陆平台成功，得到社交id，告知外部可以用这个id正常使用社交服务
                     {   
-						impl.NotifyLoginToWebService(1, (int)json["social_id"]);
+						impl.NotifyLoginToWebService(1, (long)json["social_id"]);
 						downloader.Dispose();
 						yield break;
 					}
@@ -74,7 +74,7 @@ namespace SocialSDK {
 								// Each entry is an array: socialId as string, partnerId, openId,
 								// nickName, pictureUrl, in that order.
 								JsonArray u = (JsonArray)dataArray[len];
-								UserInfo e = new UserInfo();
+								UserInfo e = new UserInfo(0);
 								// A non-numeric id leaves socialId 0, which IsValid treats as
 								// unset.
 								long.TryParse((string)u[0], out e.socialId);
@@ -98,7 +98,7 @@ namespace SocialSDK {
 							yield break;
 						}
 					}
-					json.Clear();
+					if (json != null) json.Clear();
 				}
 				
 				impl.NotifyLoadFriendsFromWebService(-2);
@@ -119,7 +119,7 @@ namespace SocialSDK {
                     object ret_code = 0;
                     if ((json != null)
                         && json.TryGetValue("return_code", out ret_code)
-                      && (int)ret_code == 1)
+                      && (int)((long)ret_code) == 1)
                     {
                         impl.NotifyFriendsChanged(1);
                         json.Clear();
@@ -127,7 +127,7 @@ namespace SocialSDK {
                         yield break;
                     }
                 }
-                impl.NotifyLoadFriendsFromWebService(2);
+                impl.NotifyFriendsChanged(2);
                 downloader.Dispose();
             }
 		}
@@ -179,7 +179,7 @@ namespace SocialSDK {
 			string sign = MD5Encode (UTF8Encoding.UTF8.GetBytes (baseParams.ToString ()));
 
 			string url = string.Format("{0}/friend_list_client?social_id={1}&partner_id={2}&argument={3}&page={4}&page_count={5}&timestamp={6}&sign={7}", 
-                impl.httpBase, impl.Me.socialId, impl.partnerID, arguments, 1, 10, timestamp, sign.Substring(3, 24));
+                impl.httpBase, impl.Me.socialId, impl.partnerID, Uri.EscapeDataString(arguments), 1, 10, timestamp, sign.Substring(3, 24));
             WWW downloader = new WWW(url);
             sWebHandler.StartCoroutine(sWebHandler.LoadFriendsFromWebService(downloader, impl));
 		}
