@@ -31,7 +31,7 @@ namespace SocialSDK {
                     JsonObject json = (JsonObject)SimpleJson.DeserializeObject(downloader.text);
                     object ret_code = 0;
                     if (json != null 
-					&& json.TryGetValue("return_code", out ret_code) && (int)((long)ret_code) == 1
+					&& json.TryGetValue("return_code", out ret_code) && (long)ret_code == 1
 					&& json.ContainsKey("social_id"))//登陆平台成功，得到社交id，告知外部可以用这个id正常使用社交服务
                     {   
 						impl.NotifyLoginToWebService(1, (long)json["social_id"]);
@@ -59,7 +59,7 @@ namespace SocialSDK {
 					JsonObject json = (JsonObject)SimpleJson.DeserializeObject(downloader.text);
                     object ret_code = 0;
                     if (json != null
-                    && json.TryGetValue("return_code", out ret_code) && (int)((long)ret_code) == 1)
+                    && json.TryGetValue("return_code", out ret_code) && (long)ret_code == 1)
 					{
 						if (json.ContainsKey("total_count"))
 						{
@@ -118,7 +118,7 @@ namespace SocialSDK {
                     object ret_code = 0;
                     if ((json != null)
                         && json.TryGetValue("return_code", out ret_code)
-                      && (int)((long)ret_code) == 1)
+                      && (long)ret_code == 1)
                     {
                         impl.NotifyFriendsChanged(1);
                         json.Clear();
