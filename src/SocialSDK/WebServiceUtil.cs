@@ -68,11 +68,11 @@ namespace SocialSDK {
 						JsonArray dataArray = (JsonArray)json["data"];
                         if (dataArray != null) {
 							List<UserInfo> friendList = new List<UserInfo>();
-                            for(int len = 0; len < dataArray.Count; len++)
+                            for(int i = 0; i < dataArray.Count; i++)
 							{
 								// Each entry is an array: socialId as string, partnerId, openId,
 								// nickName, pictureUrl, in that order.
-								JsonArray u = (JsonArray)dataArray[len];
+								JsonArray u = (JsonArray)dataArray[i];
 								UserInfo e = new UserInfo(0);
 								// A non-numeric id leaves socialId 0, which IsValid treats as
 								// unset.
