@@ -261,8 +261,7 @@ namespace SocialSDK {
                     KeyValuePair<int, int> friendInfo = friendsChangedPendding[0];
                     if (friendInfo.Value == 1)
                     {
-                        UserInfo user = new UserInfo(0);
-                        user.socialId = friendInfo.Key;
+                        UserInfo user = new UserInfo(friendInfo.Key);
                         m_FriendsList.AddRange(m_FriendsArray);
                         m_FriendsList.Add(user);
                         RefreshFriends();
@@ -400,8 +399,7 @@ namespace SocialSDK {
                 KeyValuePair<int, int> friendInfo = friendsChangedPendding[i];
                 if (friendInfo.Value == 1)
                 {
-                    UserInfo user = new UserInfo(0);
-                    user.socialId = friendInfo.Key;
+                    UserInfo user = new UserInfo(friendInfo.Key);
                     m_FriendsList.Add(user);
                 }
                 else
